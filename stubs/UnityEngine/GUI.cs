@@ -35,7 +35,8 @@ namespace UnityEngine
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
             Rect screen = ToScreen(position);
-            if (Take(screen)) value = leftValue + Mathf.Clamp01((click.Value.x - screen.x) / screen.width) * (rightValue - leftValue);
+            Vector2? point = click;
+            if (Take(screen)) value = leftValue + Mathf.Clamp01((point.Value.x - screen.x) / screen.width) * (rightValue - leftValue);
             drawn.Add(new DrawnItem { Kind = "slider", Text = value.ToString("0.##", CultureInfo.InvariantCulture), Enabled = enabled, Rect = screen, Min = leftValue, Max = rightValue });
             return value;
         }
