@@ -41,7 +41,7 @@ namespace UnityEngine
         public void StartCoroutine(IEnumerator routine) { PlayerLoop.StartCoroutine(routine); }
     }
 
-    public enum CameraClearFlags { Skybox, SolidColor }
+    public enum CameraClearFlags { SolidColor }
 
     public sealed class Camera : Behaviour
     {
@@ -57,7 +57,7 @@ namespace UnityEngine
 
     public sealed class AudioListener : Behaviour { }
 
-    public enum RuntimeInitializeLoadType { BeforeSceneLoad, AfterSceneLoad }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad }
 
     [System.AttributeUsage(System.AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : System.Attribute
