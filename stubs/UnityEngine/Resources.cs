@@ -15,9 +15,8 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object
         {
-            string file = Directory.Exists(Path.Combine(folder, Path.GetDirectoryName(path)))
-                ? Directory.GetFiles(Path.Combine(folder, Path.GetDirectoryName(path)), Path.GetFileName(path) + ".*").FirstOrDefault()
-                : null;
+            string directory = Path.Combine(folder, Path.GetDirectoryName(path));
+            string file = Directory.Exists(directory) ? Directory.GetFiles(directory).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == Path.GetFileName(path)) : null;
             if (file == null) return null;
             byte[] bytes = File.ReadAllBytes(file);
             Object loaded = Path.GetExtension(file).ToLowerInvariant() switch
