@@ -33,10 +33,10 @@ static class Program
         {
             case "press" when keyGiven:
                 PlayerLoop.Press(key); PlayerLoop.Release(key); return true;
-            case "hold" when keyGiven && args.Length == 2:
-                PlayerLoop.Press(key); Frames(Number(args[1])); PlayerLoop.Release(key); return true;
-            case "wait" when args.Length == 1:
-                Frames(Number(args[0])); return true;
+            case "hold" when keyGiven && args.Length == 2 && Number(args[1], out float seconds):
+                PlayerLoop.Press(key); Frames(seconds); PlayerLoop.Release(key); return true;
+            case "wait" when args.Length == 1 && Number(args[0], out float waited):
+                Frames(waited); return true;
             case "click" when args.Length == 2 && float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y):
                 PlayerLoop.Click(x, y); return true;
             case "click" when args.Length > 0:
@@ -44,8 +44,8 @@ static class Program
                 if (!PlayerLoop.Click(text) && !(args.Length > 1 && int.TryParse(args[^1], out int nth) && PlayerLoop.Click(string.Join(' ', args[..^1]), nth)))
                     Console.Error.WriteLine("no button: " + text);
                 return true;
-            case "slide" when args.Length == 2:
-                if (!PlayerLoop.Slide(int.Parse(args[0]), Number(args[1]))) Console.Error.WriteLine("no slider " + args[0]);
+            case "slide" when args.Length == 2 && int.TryParse(args[0], out int slider) && Number(args[1], out float value):
+                if (!PlayerLoop.Slide(slider, value)) Console.Error.WriteLine("no slider " + args[0]);
                 return true;
             case "focus" when args.Length == 1 && (args[0] == "on" || args[0] == "off"):
                 PlayerLoop.Focus(args[0] == "on"); return true;
@@ -54,7 +54,7 @@ static class Program
         }
     }
 
-    static float Number(string text) { return float.Parse(text, CultureInfo.InvariantCulture); }
+    static bool Number(string text, out float value) { return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value); }
 
     static void Frames(float seconds)
     {

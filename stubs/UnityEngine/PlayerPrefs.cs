@@ -29,7 +29,7 @@ namespace UnityEngine
             }
         }
 
-        internal static void Load() { store = File.Exists(FilePath) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(FilePath), options) : new Store(); }
+        internal static void Load() { store = File.Exists(FilePath) && new FileInfo(FilePath).Length > 0 ? JsonSerializer.Deserialize<Store>(File.ReadAllText(FilePath), options) : new Store(); }
 
         public static void Save()
         {
