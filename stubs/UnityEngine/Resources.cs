@@ -34,7 +34,7 @@ namespace UnityEngine
         static float WavLength(byte[] bytes)
         {
             int byteRate = 0;
-            for (int at = 12; at + 8 <= bytes.Length; at += 8 + BitConverter.ToInt32(bytes, at + 4))
+            for (int at = 12; at + 8 <= bytes.Length; at += 8 + (BitConverter.ToInt32(bytes, at + 4) + 1 & ~1))
             {
                 string chunk = Encoding.ASCII.GetString(bytes, at, 4);
                 if (chunk == "fmt ") byteRate = BitConverter.ToInt32(bytes, at + 16);
