@@ -37,7 +37,7 @@ static class Program
                 PlayerLoop.Press(key); Frames(seconds); PlayerLoop.Release(key); return true;
             case "wait" when args.Length == 1 && Number(args[0], out float waited):
                 Frames(waited); return true;
-            case "click" when args.Length == 2 && float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y):
+            case "click" when args.Length == 2 && Number(args[0], out float x) && Number(args[1], out float y):
                 PlayerLoop.Click(x, y); return true;
             case "click" when args.Length > 0:
                 string text = string.Join(' ', args);
