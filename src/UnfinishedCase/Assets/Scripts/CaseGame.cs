@@ -634,19 +634,18 @@ public sealed class CaseGame : MonoBehaviour
         GUI.Label(new Rect(35,14,420,34),"ДОСЬЕ № 14-07",objectiveStyle);
         GUI.Label(new Rect(35,49,420,26),"Воспоминание "+cycle+" / "+FinalCycle,compactHintStyle);
         GUI.Label(new Rect(35,64,220,30),"Greyvale\nnorthcell",tinyStyle);
-        string objective = GetObjective(); DrawFittedLabel(new Rect(415,12,920,66), objective, objectiveStyle, ScaledFont(16));
+        DrawFittedLabel(new Rect(415,12,920,66), GetObjective(), objectiveStyle, ScaledFont(16));
         float tagAlpha = Mathf.Clamp01(locationTagTimer / 1.2f);
         if (tagAlpha > .01f)
         {
             Rect tag = new Rect(1380,16,310,42); DrawTransparentRect(tag,new Color(.02f,.02f,.025f,.7f*tagAlpha));
             Color oldColor=GUI.color;GUI.color=new Color(1,1,1,tagAlpha);DrawFittedLabel(new Rect(1394,22,282,28),GetPlaceLabel(),compactPromptStyle,ScaledFont(13));GUI.color=oldColor;
         }
-        bool enabled = !dialogueOpen && !caseFileOpen && !evidenceDetailOpen && !paused && !endingStarted && !transitionLocked && !settingsScreen && !controlsScreen;
-        bool old = GUI.enabled; GUI.enabled = enabled;
+        bool oldEnabled = GUI.enabled; GUI.enabled = !dialogueOpen && !caseFileOpen && !evidenceDetailOpen && !paused && !endingStarted && !transitionLocked && !settingsScreen && !controlsScreen;
         if (GUI.Button(new Rect(1510,14,170,56),"ДОСЬЕ",buttonStyle)) { PlaySfx(paperSound,0.45f); caseFileOpen = true; caseScroll = Vector2.zero; }
         if (GUI.Button(new Rect(1700,14,175,56),"ПАУЗА",buttonStyle)) { PlaySfx(clickSound,0.35f); paused=true; SaveGame(false); }
-        GUI.enabled = old;
-        if (toastTimer > 0f) { float alpha = Mathf.Clamp01(toastTimer * 1.8f); DrawTransparentRect(new Rect(690,110,540,46),new Color(.02f,.02f,.025f,.8f*alpha)); Color old2=GUI.color;GUI.color=new Color(1,1,1,alpha);DrawFittedLabel(new Rect(708,118,504,30),toastText,compactPromptStyle,ScaledFont(12));GUI.color=old2;}
+        GUI.enabled = oldEnabled;
+        if (toastTimer > 0f) { float alpha = Mathf.Clamp01(toastTimer * 1.8f); DrawTransparentRect(new Rect(690,110,540,46),new Color(.02f,.02f,.025f,.8f*alpha)); Color oldColor=GUI.color;GUI.color=new Color(1,1,1,alpha);DrawFittedLabel(new Rect(708,118,504,30),toastText,compactPromptStyle,ScaledFont(12));GUI.color=oldColor;}
     }
 
     string GetPlaceLabel()
