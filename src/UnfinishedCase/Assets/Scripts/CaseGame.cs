@@ -970,7 +970,7 @@ public sealed class CaseGame : MonoBehaviour
         GUI.BeginGroup(file);
         if(dossierTexture!=null) GUI.DrawTexture(new Rect(0,0,file.width,file.height),dossierTexture,ScaleMode.StretchToFill);
         else GUI.DrawTexture(new Rect(0,0,file.width,file.height),paperTexture,ScaleMode.StretchToFill);
-        DrawTransparentRect(new Rect(paper.x,paper.y,paper.width,paper.height),new Color(.97f,.95f,.90f,.96f));
+        DrawTransparentRect(paper,new Color(.97f,.95f,.90f,.96f));
         DrawTransparentRect(new Rect(paper.x,paper.y,paper.width,94),new Color(.76f,.72f,.64f,.14f));
         DrawFittedLabel(new Rect(110,40,1300,36),"ДОСЬЕ ПО ДЕЛУ № 14-07",paperHeaderStyle,ScaledFont(17));
         float rowY=82;
