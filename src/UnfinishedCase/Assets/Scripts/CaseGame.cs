@@ -656,7 +656,7 @@ public sealed class CaseGame : MonoBehaviour
     string GetObjective()
     {
         if (!phoneAnswered) return "Цель: ответить на звонок";
-        if (place == Place.Office && cycle == 4 && !interactions.Contains("drawer_c4")) return "Цель: осмотреть ящик стола и поднять пропавшее дело";
+        if (place == Place.Office && cycle == FinalCycle && !interactions.Contains("drawer_c4")) return "Цель: осмотреть ящик стола и поднять пропавшее дело";
         if (place == Place.Office && !crimeComplete) return "Цель: выйти из кабинета и осмотреть место преступления";
         if (place == Place.CrimeScene && !crimeComplete) return cycle == FinalCycle ? "Цель: собрать полную картину убийства и найти последний след" : "Цель: найти ключевые улики и поговорить с Михаилом";
         if (crimeComplete && !interrogationComplete && place != Place.Interrogation) return cycle == FinalCycle ? "Цель: сопоставить улики на повторном допросе" : "Цель: провести допрос Виктора Соколова";
