@@ -486,15 +486,15 @@ public sealed class CaseGame : MonoBehaviour
         DrawTransparentRect(new Rect(0, 0, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.72f));
         DrawTransparentRect(new Rect(430, 85, 1060, 910), new Color(0.02f, 0.02f, 0.025f, 0.97f));
         DrawFittedLabel(new Rect(520, 105, 880, 100), "НАСТРОЙКИ", titleStyle, ScaledFont(42));
-        float left = 550, sliderX = 990, value = 1320, row = 250;
-        GUI.Label(new Rect(left,row,420,42),"Громкость атмосферы",smallStyle); float m=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),musicVolume,0f,1f); GUI.Label(new Rect(value,row,100,42),Mathf.RoundToInt(m*100)+"%",smallStyle); row+=82;
-        GUI.Label(new Rect(left,row,420,42),"Громкость эффектов",smallStyle); float s=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),sfxVolume,0f,1f); GUI.Label(new Rect(value,row,100,42),Mathf.RoundToInt(s*100)+"%",smallStyle); row+=82;
-        GUI.Label(new Rect(left,row,420,42),"Интенсивность хоррора",smallStyle); float h=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),horrorIntensity,0f,1f); GUI.Label(new Rect(value,row,100,42),Mathf.RoundToInt(h*100)+"%",smallStyle); row+=82;
-        GUI.Label(new Rect(left,row,420,42),"Размер текста",smallStyle); float scale=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),textScale,0.9f,1.22f); GUI.Label(new Rect(value,row,100,42),Mathf.RoundToInt(scale*100)+"%",smallStyle); row+=92;
+        float left = 550, sliderX = 990, valueX = 1320, row = 250;
+        GUI.Label(new Rect(left,row,420,42),"Громкость атмосферы",smallStyle); float m=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),musicVolume,0f,1f); GUI.Label(new Rect(valueX,row,100,42),Mathf.RoundToInt(m*100)+"%",smallStyle); row+=82;
+        GUI.Label(new Rect(left,row,420,42),"Громкость эффектов",smallStyle); float s=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),sfxVolume,0f,1f); GUI.Label(new Rect(valueX,row,100,42),Mathf.RoundToInt(s*100)+"%",smallStyle); row+=82;
+        GUI.Label(new Rect(left,row,420,42),"Интенсивность хоррора",smallStyle); float h=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),horrorIntensity,0f,1f); GUI.Label(new Rect(valueX,row,100,42),Mathf.RoundToInt(h*100)+"%",smallStyle); row+=82;
+        GUI.Label(new Rect(left,row,420,42),"Размер текста",smallStyle); float scale=GUI.HorizontalSlider(new Rect(sliderX,row+10,300,28),textScale,0.9f,1.22f); GUI.Label(new Rect(valueX,row,100,42),Mathf.RoundToInt(scale*100)+"%",smallStyle); row+=92;
         if (!Mathf.Approximately(m,musicVolume) || !Mathf.Approximately(s,sfxVolume) || !Mathf.Approximately(h,horrorIntensity)) { musicVolume=m; sfxVolume=s; horrorIntensity=h; ApplyAudioSettings(); }
         if (!Mathf.Approximately(scale, textScale)) { textScale = scale; InvalidateStyles(); EnsureStyles(); }
         if (GUI.Button(new Rect(650,row,620,58),fullscreen?"РЕЖИМ: ПОЛНЫЙ ЭКРАН":"РЕЖИМ: ОКНО",buttonStyle)) { fullscreen=!fullscreen; ApplyDisplaySettings(); PlaySfx(clickSound,0.3f); } row+=72;
-        String[] sizeLabels={"1280 × 720","1600 × 900","1920 × 1080"}; GUI.enabled=!fullscreen; if(GUI.Button(new Rect(650,row,620,58),"РАЗМЕР ОКНА: "+sizeLabels[windowSizeIndex],buttonStyle)) { windowSizeIndex=(windowSizeIndex+1)%sizeLabels.Length; ApplyDisplaySettings(); PlaySfx(clickSound,0.3f); } GUI.enabled=true; row+=78;
+        string[] sizeLabels={"1280 × 720","1600 × 900","1920 × 1080"}; GUI.enabled=!fullscreen; if(GUI.Button(new Rect(650,row,620,58),"РАЗМЕР ОКНА: "+sizeLabels[windowSizeIndex],buttonStyle)) { windowSizeIndex=(windowSizeIndex+1)%sizeLabels.Length; ApplyDisplaySettings(); PlaySfx(clickSound,0.3f); } GUI.enabled=true; row+=78;
         DrawFittedLabel(new Rect(585,row,750,58),"Низкая интенсивность уменьшает тряску, зерно, вспышки и громкость глитчей.",centeredStyle,ScaledFont(18));
         if (GUI.Button(new Rect(760,895,400,62),settingsOpenedFromPause?"ПРИМЕНИТЬ И НАЗАД":"ПРИМЕНИТЬ",buttonStyle)) CloseSettings();
     }
