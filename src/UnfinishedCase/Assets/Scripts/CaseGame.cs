@@ -722,7 +722,6 @@ public sealed class CaseGame : MonoBehaviour
         }
     }
 
-    // ---------------- Functional 2D detective scenes ----------------
     void InteractPhone()
     {
         if (phoneAnswered)
