@@ -1,3 +1,4 @@
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -135,6 +136,13 @@ public sealed class GameTests
         Assert.False(game.Button("РАЗМЕР ОКНА: 1600 × 900").Enabled);
         Assert.True(PlayerLoop.Slide(1, 0.3f));
         game.Frame();
+        CaseGame root = Object.FindAnyObjectByType<CaseGame>();
+        FieldInfo font = typeof(CaseGame).GetField("gameFont", BindingFlags.NonPublic | BindingFlags.Instance);
+        object firstFont = font.GetValue(root);
+        Assert.True(PlayerLoop.Slide(4, 1.2f));
+        game.Frame();
+        Assert.True(game.Shows("120%"));
+        Assert.Same(firstFont, font.GetValue(root));
         game.Click("РЕЖИМ: ПОЛНЫЙ ЭКРАН");
         Assert.True(game.Shows("30%") && game.Button("РАЗМЕР ОКНА: 1600 × 900").Enabled);
         Assert.Contains("1600 x 900 Windowed", PlayerLoop.Resolutions);

@@ -387,7 +387,7 @@ public sealed class CaseGame : MonoBehaviour
     void EnsureStyles()
     {
         if (titleStyle != null) return;
-        gameFont = Font.CreateDynamicFontFromOSFont(new[] { "Segoe UI", "Arial", "Liberation Sans", "DejaVu Sans" }, 24);
+        if (gameFont == null) gameFont = Font.CreateDynamicFontFromOSFont(new[] { "Segoe UI", "Arial", "Liberation Sans", "DejaVu Sans" }, 24);
         if (gameFont == null) gameFont = GUI.skin.font;
         titleStyle = NewStyle(ScaledFont(68), FontStyle.Bold, TextAnchor.MiddleCenter, new Color(0.88f, 0.85f, 0.79f));
         subtitleStyle = NewStyle(ScaledFont(28), FontStyle.Normal, TextAnchor.MiddleCenter, new Color(0.63f, 0.60f, 0.56f));
